@@ -8,8 +8,6 @@ namespace TPConvertLib.Tests
 {
     public class ConvertTests
     {
-        private const string PaletteSet = @"<PaletteSetUI><EvnoTecPaletteSet a=""0"" b=""1"" c=""0"" d=""Set"" e=""2"" f=""80"" g=""1"" h=""9""/></PaletteSetUI>";
-
         // One export that every pass has something to change in.
         private const string FullExport = @"<ToolPaletteExport>
   <DependentFilesPath>C:\dep</DependentFilesPath>
@@ -35,7 +33,7 @@ namespace TPConvertLib.Tests
     <Image src=""%ProgramBtnRes%"" resource=""RCDATA_16_B""/>
     <Image cx=""16"" src=""D:\old\icon.bmp""/>
   </Tools>
-  " + PaletteSet + @"
+  <PaletteSetUI><EvnoTecPaletteSet a=""0"" b=""1"" c=""0"" d=""Set"" e=""2"" f=""80"" g=""1"" h=""9""/></PaletteSetUI>
 </ToolPaletteExport>";
 
         private static string NewDir()
