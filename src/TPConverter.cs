@@ -10,6 +10,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Xml;
 
 namespace TPConvertLib
@@ -31,7 +32,7 @@ namespace TPConvertLib
 
         /// <summary>
         /// Library name written into src attributes in place of the source library names. Only
-        /// Convert assigns it, and only for convertType 0 or 1.
+        /// Convert assigns it, on every call.
         /// </summary>
         private string ZrxToolPaletteResName { get; set; }
 
@@ -313,13 +314,13 @@ namespace TPConvertLib
                     // The file name after the last backslash is kept and rebased onto
                     // DependencyPath\Images. For example, with DependencyPath C:\dep, a src of
                     // D:\old\icon.bmp becomes C:\dep\Images\icon.bmp. When DependencyPath is null,
-                    // the concatenation yields \Images\icon.bmp.
+                    // the src is kept.
                     int i = imageName.LastIndexOf("\\");
                     string str2 = imageName.Substring(i + 1);
                     string newPath = DependencyPath + "\\Images\\" + str2;
                     // i > 0 means a backslash appears after the first character. A src with no
                     // backslash, or with only a leading one, is kept.
-                    if (i > 0 && newPath != null)
+                    if (i > 0 && DependencyPath != null)
                     {
                         el.SetAttribute("src", newPath);
                     }
@@ -375,9 +376,10 @@ namespace TPConvertLib
         private void ReplaceAllNode(String oldNodeName, String newNodeName)
         {
             // The name is placed straight into an XPath, so it must be a plain element name. Every
-            // element with that name, at any depth, is matched.
+            // element with that name, at any depth, is matched. The matches are taken in reverse
+            // document order, so a nested match is renamed before the element holding it is copied.
             string path = "//" + oldNodeName;
-            var xmlNodes = xDoc.SelectNodes(path);
+            var xmlNodes = xDoc.SelectNodes(path).Cast<XmlNode>().Reverse().ToList();
             foreach (var item in xmlNodes)
             {
                 XmlElement el = item as XmlElement;
@@ -416,9 +418,8 @@ namespace TPConvertLib
         /// <returns>it returns the convert result code. 1, convert successfully; minus number, convert failed</returns>
         public int Convert(string strSrcPath, string strOutPath, out string outInfo, ushort convertType = 0)
         {
-            // convertType 1 and 0 each choose a resource library name and an ID set. Any other
-            // value, such as 2, leaves both as last set: the constructor's IDs and, on a fresh
-            // instance, a null library name.
+            // convertType 1 chooses its own resource library name and ID set. Any other value,
+            // 2 included, takes the default set of convertType 0.
             if (convertType == 1)
             {
                 ZrxToolPaletteResName = "ZwToolPaletteRes.dll";
@@ -427,7 +428,7 @@ namespace TPConvertLib
                 HatchGUID = "{EC923196-5A21-11E7-B72E-BC5FF42AC839}";
                 CommandGUID = "{EC922FCE-5A21-11E7-B72E-BC5FF42AC839}";
             }
-            else if (convertType == 0)
+            else
             {
                 ZrxToolPaletteResName = "ZrxToolPaletteRes.dll";
 

@@ -11,7 +11,7 @@ namespace TPConvertLib.Tests
         // One export that every pass has something to change in.
         private const string FullExport = @"<ToolPaletteExport>
   <DependentFilesPath>C:\dep</DependentFilesPath>
-  <CAdUiDockControlBar bar=""1""><CAdUiPaletteSet set=""1""><CAdUiPalette id=""p1""><AcRxClassInfo n=""x""/><AcCmColor c=""7""/></CAdUiPalette><CAcTcUiToolPalette t=""1""/></CAdUiPaletteSet></CAdUiDockControlBar>
+  <CAdUiDockControlBar bar=""1""><CAdUiPaletteSet set=""1""><CAdUiPalette id=""p1""><AcRxClassInfo n=""x""><AcRxClassInfo n=""y""/></AcRxClassInfo><AcCmColor c=""7""/></CAdUiPalette><CAcTcUiToolPalette t=""1""><AcRxClassInfo n=""z""/></CAcTcUiToolPalette></CAdUiPaletteSet></CAdUiDockControlBar>
   <Tools>
     <StockToolRef idValue=""{37F33666-234B-4BF2-819C-6FC671028E97}""/>
     <StockToolRef idValue=""{AF0F641B-9CCE-4474-8582-EFE0A38410FC}""/>
@@ -107,6 +107,7 @@ namespace TPConvertLib.Tests
             Assert.Equal(new[] { "ZrxToolPaletteRes.dll", @"C:\dep\Images\icon.bmp" }, Values(doc, "//Image[@src!='%ProgramBtnRes%']", "src"));
 
             Assert.Equal("x", ((XmlElement)doc.SelectSingleNode("/ToolPaletteExport/CZdUiDockControlBar/CZdUiPaletteSet/CZdUiPalette[@id='p1']/ZcRxClassInfo")).GetAttribute("n"));
+            Assert.Equal(new[] { "x", "y", "z" }, Values(doc, "//ZcRxClassInfo", "n"));
             Assert.NotNull(doc.SelectSingleNode("//CZdUiPaletteSet[@set='1']/CZcTcUiToolPalette[@t='1']"));
             Assert.NotNull(doc.SelectSingleNode("//CZdUiPalette/ZcCmColor[@c='7']"));
             Assert.Null(doc.SelectSingleNode("//CAdUiPalette|//AcRxClassInfo|//AcCmColor|//CAdUiPaletteSet|//CAcTcUiToolPalette|//CAdUiDockControlBar"));
@@ -125,7 +126,7 @@ namespace TPConvertLib.Tests
         }
 
         [Fact]
-        public void OtherTypeKeepsWhatTheInstanceLastHad()
+        public void OtherTypeTakesTheDefaultSet()
         {
             TPConverter converter = new TPConverter();
             string outInfo;
@@ -134,8 +135,8 @@ namespace TPConvertLib.Tests
             int result = Run(converter, FullExport, 2, out outInfo, out doc);
 
             Assert.Equal(1, result);
-            Assert.Equal("{EC923196-5A21-11E7-B72E-BC5FF42AC839}", Values(doc, "//StockToolRef", "idValue")[1]);
-            Assert.Equal("ZwToolPaletteRes.dll", Values(doc, "//Description", "src")[0]);
+            Assert.Equal("{EC923196-5A17-11E7-B72E-BC5FF42AC839}", Values(doc, "//StockToolRef", "idValue")[1]);
+            Assert.Equal("ZrxToolPaletteRes.dll", Values(doc, "//Description", "src")[0]);
         }
 
         [Fact]
@@ -171,14 +172,13 @@ namespace TPConvertLib.Tests
         [Fact]
         public void ImagePathRules()
         {
-            // No DependentFilesPath: the new path starts at \Images. A src with no backslash, or
-            // with only a leading one, is kept.
-            string xml = @"<ToolPaletteExport><Image cx=""1"" src=""a\b.png""/><Image cx=""1"" src=""c.png""/><Image cx=""1"" src=""\d.png""/><Image src=""e\f.png""/></ToolPaletteExport>";
+            // A src with no backslash, or with only a leading one, is kept.
+            string xml = @"<ToolPaletteExport><DependentFilesPath>C:\dep</DependentFilesPath><Image cx=""1"" src=""a\b.png""/><Image cx=""1"" src=""c.png""/><Image cx=""1"" src=""\d.png""/><Image src=""e\f.png""/></ToolPaletteExport>";
             string outInfo;
             XmlDocument doc;
             Run(new TPConverter(), xml, 0, out outInfo, out doc);
 
-            Assert.Equal(new[] { @"\Images\b.png", "c.png", @"\d.png", @"e\f.png" }, Values(doc, "//Image", "src"));
+            Assert.Equal(new[] { @"C:\dep\Images\b.png", "c.png", @"\d.png", @"e\f.png" }, Values(doc, "//Image", "src"));
         }
     }
 }
