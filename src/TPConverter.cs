@@ -54,7 +54,7 @@ namespace TPConvertLib
             CommandGUID = "{EC922FCE-5A17-11E7-B72E-BC5FF42AC839}";
         }
 
-        private void GetDepencyPath()
+        private void GetDependencyPath()
         {
             DependencyPath = null;
             // Only this absolute location is read; a DependentFilesPath element anywhere else is
@@ -157,7 +157,7 @@ namespace TPConvertLib
         /// target is written upper-cased. For example, an idValue equal to row 0's second entry in
         /// lower case is replaced by row 0's third entry in upper case.
         /// </summary>
-        private void changeCurrentShpapeNode()
+        private void ChangeCurrentShapeNode()
         {
             var xmlNodes = xDoc.SelectNodes("//CurrentShape");
             foreach (var item in xmlNodes)
@@ -450,11 +450,11 @@ namespace TPConvertLib
                 // refers to.
                 xDoc.XmlResolver = null;
                 // Load replaces whatever the previous call left in xDoc. The passes then run in a
-                // fixed order, and GetDepencyPath must come before ChangeImagePath, which builds
+                // fixed order, and GetDependencyPath must come before ChangeImagePath, which builds
                 // paths from DependencyPath.
                 xDoc.Load(strSrcPath);
                 // get the  dependency path
-                GetDepencyPath();
+                GetDependencyPath();
                 //change StockToolRef Node
                 ChangeStockToolRefNode();
                 //change EvnoTecPaletteSet Node
@@ -462,7 +462,7 @@ namespace TPConvertLib
                 // change  ShapeTool Node
                 ChangeShapeNode();
                 //Update currentShape Node
-                changeCurrentShpapeNode();
+                ChangeCurrentShapeNode();
                 // Change resource dll name
                 ChangeResDllName();
                 // Change image path
