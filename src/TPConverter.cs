@@ -59,7 +59,7 @@ namespace TPConvertLib
             DependencyPath = null;
             // Only this absolute location is read; a DependentFilesPath element anywhere else is
             // ignored.
-            XmlElement el = (XmlElement)xDoc.SelectSingleNode(@"/ToolPaletteExport/DependentFilesPath");
+            XmlNode el = xDoc.SelectSingleNode(@"/ToolPaletteExport/DependentFilesPath");
             if (el != null)
             {
                 DependencyPath = el.InnerText;
@@ -95,14 +95,13 @@ namespace TPConvertLib
             if (xDoc == null) return;
 
             // Only the first such element anywhere in the document is handled.
-            XmlElement el = (XmlElement)xDoc.SelectSingleNode(@"//EvnoTecPaletteSet");
+            XmlNode el = xDoc.SelectSingleNode(@"//EvnoTecPaletteSet");
             if (el != null)
             {
                 XmlAttributeCollection attrs = el.Attributes;
                 List<string> valueList = new List<string>();
-                int tempLen = attrs.Count;
                 // Attribute values are collected in document order, and their names are discarded.
-                for (int i = 0; i < tempLen; i++)
+                for (int i = 0; i < attrs.Count; i++)
                 {
                     XmlNode node = attrs.Item(i);
                     valueList.Add(node.Value);
@@ -123,7 +122,7 @@ namespace TPConvertLib
                 newEl.SetAttribute("RolloverOpacity","100");
                 // The old element must be a direct child of the first PaletteSetUI. Its child
                 // nodes are not copied into the new element.
-                XmlElement parentEl = (XmlElement)(xDoc.SelectSingleNode("//PaletteSetUI"));
+                XmlNode parentEl = xDoc.SelectSingleNode("//PaletteSetUI");
                 parentEl.ReplaceChild(newEl,el);
             }
         }
@@ -298,8 +297,8 @@ namespace TPConvertLib
         private void ChangeImagePath()
         {
             // Only Image elements that have a cx attribute are visited, whatever their src.
-            var xmlNodes4 = xDoc.SelectNodes("//Image[@cx]");
-            foreach (var item in xmlNodes4)
+            var xmlNodes = xDoc.SelectNodes("//Image[@cx]");
+            foreach (var item in xmlNodes)
             {
                 XmlElement el = item as XmlElement;
                 if (el != null)
@@ -316,13 +315,12 @@ namespace TPConvertLib
                     // D:\old\icon.bmp becomes C:\dep\Images\icon.bmp. When DependencyPath is null,
                     // the src is kept.
                     int i = imageName.LastIndexOf("\\");
-                    string str2 = imageName.Substring(i + 1);
-                    string newPath = DependencyPath + "\\Images\\" + str2;
+                    string fileName = imageName.Substring(i + 1);
                     // i > 0 means a backslash appears after the first character. A src with no
                     // backslash, or with only a leading one, is kept.
                     if (i > 0 && DependencyPath != null)
                     {
-                        el.SetAttribute("src", newPath);
+                        el.SetAttribute("src", DependencyPath + "\\Images\\" + fileName);
                     }
                     // This applies the same RCDATA renaming as ChangeResDllName. Images with src
                     // '%ProgramBtnRes%' that also carry cx pass through both, and the second pass
@@ -358,8 +356,7 @@ namespace TPConvertLib
             // one only in its name.
             newNode.InnerXml = oldNode.InnerXml;
             XmlAttributeCollection attrs = oldNode.Attributes;
-            int tempLen = attrs.Count;
-            for (int i = 0; i < tempLen; i++)
+            for (int i = 0; i < attrs.Count; i++)
             {
                 XmlAttribute attr = attrs[i];
                 newNode.SetAttribute(attr.Name,attr.Value);
@@ -378,8 +375,7 @@ namespace TPConvertLib
             // The name is placed straight into an XPath, so it must be a plain element name. Every
             // element with that name, at any depth, is matched. The matches are taken in reverse
             // document order, so a nested match is renamed before the element holding it is copied.
-            string path = "//" + oldNodeName;
-            var xmlNodes = xDoc.SelectNodes(path).Cast<XmlNode>().Reverse().ToList();
+            var xmlNodes = xDoc.SelectNodes("//" + oldNodeName).Cast<XmlNode>().Reverse().ToList();
             foreach (var item in xmlNodes)
             {
                 XmlElement el = item as XmlElement;
